@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using DRAVEVIOInternal.GUISupport;
+using ABBInternal.GUISupport;
 using RobotStudio.FleetManagement.Core.Communication;
 using CellValues = DocumentFormat.OpenXml.Spreadsheet.CellValues;
 
