@@ -197,7 +197,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
 
             if (compleatePathToFile.Length > pathToBackup.Length + 1)
             {
-                var index = compleatePathToFile.IndexOf('\\', pathToBackup.Length + 1);
+                var index = compleatePathToFile.IndexOf(Path.DirectorySeparatorChar, pathToBackup.Length + 1);
                 
 
                 if (compleatePathToFile.Length > index + 1)
