@@ -39,7 +39,7 @@ namespace RobotStudio.FleetManagement.Core
             }
             if (col >= 0)
             {
-                _colIndices.GetOrAdd(tab, _ => new ConcurrentDictionary<string, int>()).TryAdd(caption, col + 4);
+                _colIndices.GetOrAdd(tab, _ => new ConcurrentDictionary<string, int>()).TryAdd(caption, col + 5);
             }
         }
 

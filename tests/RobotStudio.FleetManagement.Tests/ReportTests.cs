@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using ABB.Robotics.RobotStudio;
+using ABBInternal.GUISupport;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using RobotStudio.FleetManagement.Core;
+using RobotStudio.FleetManagement.Core.Communication;
+using Xunit;
+
+namespace RobotStudio.FleetManagement.Tests
+{
+    public class ReportTests
+    {
+        private static readonly DeviceInfo[] Devices =
+        {
+            new DeviceInfo { NetworkAddress = "127.0.0.1", ControllerName = "C1", SystemName = "S1" },
+            new DeviceInfo { NetworkAddress = "127.0.0.2", ControllerName = "C2", SystemName = "S2" },
+        };
+
+        private static RecordingHost RunJob(JobSettings settings)
+        {
+            settings.SimulatedConnection = true;
+            return Jobs.Run(JobExecutionStage.Execute, settings,
+                new JobParameters { UseDefaultCredentials = true, AllowExecutionStateRunning = true }, Devices,
+                Jobs.Action("IRC5.ReadData", "Prefix=RAPID/T_ROB1", "DataUrl=Main/reg1", "Secure_Password=pw"),
+                Jobs.Action("IRC5.SearchRapidText", "TaskName=T_ROB1", "ModuleName=Main", "SearchText=Foo"));
+        }
+
+        // Sheet name -> cell reference -> cell ("n:" before numbers).
+        private static Dictionary<string, Dictionary<string, string>> ReadXlsx(string file)
+        {
+            using (var doc = SpreadsheetDocument.Open(file, false))
+            {
+                var wb = doc.WorkbookPart;
+                return wb.Workbook.Sheets.Elements<Sheet>().ToDictionary(s => s.Name.Value,
+                    s => ((WorksheetPart)wb.GetPartById(s.Id)).Worksheet.Descendants<Cell>().ToDictionary(c => c.CellReference.Value,
+                        c => c.DataType == null ? "n:" + c.CellValue.Text : c.InnerText));
+            }
+        }
+
+        [Fact]
+        public void JobOnTwoDevices_WritesExcelAndXmlReport()
+        {
+            var settings = new JobSettings { ReportTemplatePath = Path.Combine(AppConfiguration.DataDirectory, "DocumentTemplates", "ReportTemplate.xlsx") };
+            var host = RunJob(settings);
+            Assert.All(Devices, d => Assert.Equal(SuccessLevel.Success, host.Final(d.NetworkAddress).SuccessLevel));
+            var name = Path.Combine(settings.LogDirectory, "Report_" + Path.GetFileName(settings.LogDirectory));
+
+            var xlsx = ReadXlsx(name + ".xlsx");
+            Assert.Equal(new[] { "Info", "Summary", "1 - Read Data", "2 - Search" }, xlsx.Keys);
+            Assert.Equal("ReadData,SearchRapidText", xlsx["Info"]["B1"]);
+            Assert.Equal("Execute", xlsx["Info"]["B2"]);
+            Assert.Equal("DataUrl", xlsx["Info"]["B8"]);
+            Assert.DoesNotContain("Secure_Password", xlsx["Info"].Values);
+            var summary = xlsx["Summary"];
+            Assert.Equal(new[] { "127.0.0.2", "C2", "S2", "0", "X", "Success", "All actions completed. See report for details." },
+                "ABCDEFG".Select(c => summary[c + "3"]));
+            var read = xlsx["1 - Read Data"];
+            Assert.Equal(new[] { "Data", "Value", "Main/reg1", "foo" }, new[] { read["F1"], read["G1"], read["F2"], read["G2"] });
+            var search = xlsx["2 - Search"];
+            var cols = "ABCDEFGHI".ToCharArray();
+            Assert.Equal(new[] { "Network Address", "Controller Name", "System Name", "Serial Number", "Controller ID", "Task", "Module", "Line", "Text" },
+                cols.Select(c => search[c + "1"]));
+            Assert.Equal(new[] { "127.0.0.1", "C1", "S1", "0", "X", "T_ROB1", "Main", "n:1", "MODULE Foo" }, cols.Select(c => search[c + "2"]));
+            Assert.Equal("X", search["E3"]);
+
+            var xml = XDocument.Load(name + ".xml").Root;
+            Assert.Equal("Execute", xml.Element("Information").Element("Stage").Value);
+            var devices = xml.Element("Result").Elements("Device").ToArray();
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, devices.Select(d => d.Element("NetworkAddress").Value));
+            Assert.Equal("X", devices[1].Element("ControllerId").Value);
+            var details = devices[1].Elements("Details").Single(d => (string)d.Attribute("category") == "2 - Search");
+            Assert.Equal("T_ROB1", details.Elements("Data").Single(d => (string)d.Attribute("name") == "Task").Value);
+        }
+
+        [Fact]
+        public void JobWithoutReportTemplate_LogsErrorAndStillReports()
+        {
+            var settings = new JobSettings();
+            var host = RunJob(settings);
+            Assert.Equal(SuccessLevel.Success, host.Final("127.0.0.2").SuccessLevel);
+            using (var log = new StreamReader(new FileStream(Path.Combine(settings.LogDirectory, "log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Assert.Contains("|ERROR|JobEngine|System.NullReferenceException", log.ReadToEnd());
+            }
+            Assert.False(File.Exists(Path.Combine(settings.LogDirectory, "Report_" + Path.GetFileName(settings.LogDirectory) + ".xml")));
+        }
+    }
+}
