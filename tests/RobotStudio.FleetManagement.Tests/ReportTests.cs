@@ -90,4 +90,83 @@ namespace RobotStudio.FleetManagement.Tests
             Assert.False(File.Exists(Path.Combine(settings.LogDirectory, "Report_" + Path.GetFileName(settings.LogDirectory) + ".xml")));
         }
     }
+
+    public class DeviceListTests
+    {
+        private static string[] Read(string file)
+        {
+            var list = new DeviceListDocument();
+            list.Load(file);
+            return list.Devices.Select(d => string.Join("|", d.NetworkAddress, d.ControllerName, d.SystemName, d.Group, d.SubGroup, d.Comments)).ToArray();
+        }
+
+        // A list made from the shipped template with some header cells changed.
+        private static string MakeList(params string[] cellValues)
+        {
+            var file = Path.Combine(Jobs.NewDirectory(), "devices.xlsx");
+            using (var doc = new ExcelDocument(file, Path.Combine(AppConfiguration.DataDirectory, "DocumentTemplates", "DeviceListTemplate.xlsx")))
+            {
+                var sheet = doc.GetSheet("DeviceList");
+                for (int i = 0; i < cellValues.Length; i += 3)
+                {
+                    sheet.SetCellValue(uint.Parse(cellValues[i]), cellValues[i + 1], cellValues[i + 2], CellValues.String);
+                }
+                doc.Save();
+            }
+            return file;
+        }
+
+        [Fact]
+        public void DeviceList_SavedLoadedAndSavedAgain()
+        {
+            var file = Path.Combine(Jobs.NewDirectory(), "devices.xlsx");
+            var list = new DeviceListDocument();
+            list.Devices.Add(new DeviceInfo { NetworkAddress = "127.0.0.1", ControllerName = "C1", SystemName = "S1", Group = "G", SubGroup = "SG", Comments = "first" });
+            list.Devices.Add(new DeviceInfo { NetworkAddress = "LocalVC/Sys2", SystemName = "Sys2" });
+            list.SaveAs(file);
+            Assert.Equal(new[] { "127.0.0.1|C1|S1|G|SG|first", "LocalVC/Sys2||Sys2|||" }, Read(file));
+
+            var loaded = new DeviceListDocument();
+            loaded.Load(file);
+            loaded.Devices.RemoveAt(0);
+            loaded.Save();
+            Assert.Equal(new[] { "LocalVC/Sys2||Sys2|||" }, Read(file));
+        }
+
+        [Fact]
+        public void OlderDeviceList_WithCommentsInColumnE_IsUpgradedOnSave()
+        {
+            var file = MakeList("1", "E", "Comments", "1", "F", "", "2", "A", "127.0.0.3", "2", "E", "old");
+            var list = new DeviceListDocument();
+            list.Load(file);
+            list.Save();
+            Assert.Equal(new[] { "127.0.0.3|||||old" }, Read(file));
+            using (var doc = ExcelDocument.Load(file, false))
+            {
+                var sheet = doc.GetSheet("DeviceList");
+                Assert.Equal(new[] { "Sub-Group", "Comments" }, new[] { sheet.GetCellValue(1, "E"), sheet.GetCellValue(1, "F") });
+            }
+        }
+
+        [Fact]
+        public void DeviceList_WithoutColumnEHeaderOrSheet_LogsError()
+        {
+            var noSheet = Path.Combine(Jobs.NewDirectory(), "empty.xlsx");
+            new ExcelDocument(noSheet, null).Dispose();
+            var error = new StringWriter();
+            var stderr = Console.Error;
+            Console.SetError(error);
+            try
+            {
+                Assert.Empty(Read(MakeList("1", "E", "", "2", "A", "127.0.0.3")));
+                Assert.Empty(Read(noSheet));
+            }
+            finally
+            {
+                Console.SetError(stderr);
+            }
+            Assert.Equal(new[] { "Error: Missing column in device list", "Error: Missing DeviceList sheet" },
+                error.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+        }
+    }
 }
