@@ -68,7 +68,7 @@ namespace RobotStudio.Services.RobApi
 
     public enum RobStorageDeviceType { Unknown, Flash, Hd, Usb, Ram }
 
-    public enum RobEventLogDomain { Common, Operational, System, Hardware, Program, Motion, Io, User, Safety, Internal, Process, Configuration, RAPID = 11, Connected = 12 }
+    public enum RobEventLogDomain { Common, Operational, System, Hardware, Program, Motion, Io, User, Safety, Internal, Process, Configuration, RAPID, Connected }
 
     public enum RobEventLogMessageType { Information = 1, Warning = 2, Error = 3 }
 
@@ -164,5 +164,8 @@ namespace RobotStudio.Services.RobApi
         public string DataType { get; set; }
         public string TypeUrl { get; set; }
         public int[] Dimensions { get; set; }
+
+        // The declaration's initial value, compacted; null when it has none.
+        internal string Value { get; set; }
     }
 }
