@@ -168,5 +168,20 @@ namespace RobotStudio.FleetManagement.Tests
             Assert.Equal(new[] { "Error: Missing column in device list", "Error: Missing DeviceList sheet" },
                 error.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
         }
+
+        [Fact]
+        public void ImportFromNetscan_AddsControllersNotListedYet()
+        {
+            ControllerFolder.Write();
+            var list = new DeviceListDocument();
+            list.Devices.Add(new DeviceInfo { NetworkAddress = "LOCALVC/VC1", Comments = "mine" });
+            Func<string[]> devices = () => list.Devices.Select(d => string.Join("|", d.NetworkAddress, d.ControllerName, d.SystemName, d.Type, d.Comments)).ToArray();
+            Assert.True(list.ImportFromNetscan().Result);
+            Assert.Equal(new[] { "LOCALVC/VC1||||mine", "127.0.0.1|realCtrl|realSys|IRC5|Found by Netscan" }, devices());
+            list.Devices.RemoveAt(0);
+            Assert.True(list.ImportFromNetscan().Result);
+            Assert.Equal("LocalVC/vc1|vcCtrl|vcSys|IRC5|Found by Netscan", devices()[1]);
+            Assert.False(list.ImportFromNetscan().Result);
+        }
     }
 }
