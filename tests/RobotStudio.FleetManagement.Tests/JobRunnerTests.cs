@@ -53,7 +53,7 @@ namespace RobotStudio.FleetManagement.Tests
         }
 
         [Fact]
-        public void Abort_CancelsTheRunningJob()
+        public async Task Abort_CancelsTheRunningJob()
         {
             var reports = new ConcurrentQueue<Tuple<string, JobResult>>();
             var host = Start(reports);
@@ -64,11 +64,11 @@ namespace RobotStudio.FleetManagement.Tests
                 var watch = Stopwatch.StartNew();
                 var job = Task.Run(() => host.Run(JobExecutionStage.Execute, new[] { sleep }, new JobParameters { UseDefaultCredentials = true },
                     devices, new JobSettings { LogDirectory = Jobs.NewDirectory() }));
-                while (reports.IsEmpty) Thread.Sleep(50);
+                while (reports.IsEmpty && !job.IsCompleted) Thread.Sleep(50);
                 Thread.Sleep(1000); // the first device's sleep has started
                 host.Abort();
 
-                Assert.True(job.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Same(job, await Task.WhenAny(job, Task.Delay(20000)));
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(7), watch.Elapsed.ToString());
                 Assert.All(reports, r => Assert.Equal("127.0.0.2", r.Item1));
                 Assert.Equal(SuccessLevel.Success, reports.Last().Item2.SuccessLevel);
