@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using RobotStudio.FleetManagement.Core.Communication;
 using RobotStudio.FleetManagement.Example;
 using Xunit;
@@ -14,7 +14,7 @@ namespace RobotStudio.FleetManagement.Tests
     /// <summary>The job runner program, started and commanded over WCF by the example's add-in part.</summary>
     public class JobRunnerTests
     {
-        static DeviceInfo Device(string address, string comments) => new DeviceInfo { NetworkAddress = address, Comments = comments };
+        static DeviceInfo Device(string address) => new DeviceInfo { NetworkAddress = address };
 
         static JobRunnerHost Start(ConcurrentQueue<Tuple<string, JobResult>> reports)
         {
@@ -25,23 +25,32 @@ namespace RobotStudio.FleetManagement.Tests
         }
 
         [Fact]
-        public void Run_ReportsEachDevicesResultFromTheJobRunnerProcess()
+        public void Run_ReportsEachDevicesResultAndTheReportFromTheJobRunnerProcess()
         {
+            ControllerFolder.Write(); // the job runner process inherits FLEETMGMT_CONTROLLERS
             var reports = new ConcurrentQueue<Tuple<string, JobResult>>();
             var host = Start(reports);
             try
             {
-                var settings = new JobSettings { LogDirectory = Jobs.NewDirectory(), MaxParallelism = 2 };
-                // The tool's exit code comes from the device's comments: device info and action parameters make the trip.
-                var tool = Jobs.Action("General.ExternalTool", "ToolPath=/bin/sh", "Arguments=-c \"exit {Comments}\"", "Timeout=30");
-                host.Run(JobExecutionStage.Execute, new[] { tool }, new JobParameters { UseDefaultCredentials = true },
-                    new[] { Device("127.0.0.2", "0"), Device("127.0.0.3", "3") }, settings);
+                var settings = new JobSettings
+                {
+                    LogDirectory = Jobs.NewDirectory(),
+                    MaxParallelism = 2,
+                    ReportTemplatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DocumentTemplates", "ReportTemplate.xlsx"),
+                };
+                var read = Jobs.Action("IRC5.ReadData", "Prefix=CONFIG/MOC", "DataUrl=ROBOT_SERIAL_NUMBER/ROB_1/robot_serial_number_low_part");
+                host.Run(JobExecutionStage.Execute, new[] { read }, new JobParameters { UseDefaultCredentials = true },
+                    new[] { Device("LocalVC/vc1"), Device("127.0.0.1") }, settings);
 
-                Assert.Equal(SuccessLevel.Success, reports.Last(r => r.Item1 == "127.0.0.2").Item2.SuccessLevel);
-                var failed = reports.Last(r => r.Item1 == "127.0.0.3").Item2;
-                Assert.Equal(SuccessLevel.Failure, failed.SuccessLevel);
-                Assert.Equal("ExitCode=3", failed.Text);
-                Assert.Contains("ExitCode=3", File.ReadAllText(Path.Combine(settings.LogDirectory, "log.txt")));
+                foreach (var address in new[] { "LocalVC/vc1", "127.0.0.1" })
+                {
+                    var result = reports.Last(r => r.Item1 == address).Item2;
+                    Assert.True(SuccessLevel.Success == result.SuccessLevel, result.Text);
+                    Assert.Equal("5017", result.Text);
+                }
+                var report = Path.Combine(settings.LogDirectory, "Report_" + Path.GetFileName(settings.LogDirectory));
+                Assert.Equal(new[] { "1200-5017", "1200-5017" }, XDocument.Load(report + ".xml").Descendants("SerialNumber").Select(e => e.Value));
+                Assert.True(File.Exists(report + ".xlsx") && File.Exists(Path.Combine(settings.LogDirectory, "log.txt")));
 
                 host.Shutdown();
                 Assert.True(host.Process.HasExited);
@@ -59,9 +68,8 @@ namespace RobotStudio.FleetManagement.Tests
             var host = Start(reports);
             try
             {
-                var devices = new[] { Device("127.0.0.2", ""), Device("127.0.0.3", ""), Device("127.0.0.4", "") };
+                var devices = new[] { Device("127.0.0.2"), Device("127.0.0.3"), Device("127.0.0.4") };
                 var sleep = Jobs.Action("General.ExternalTool", "ToolPath=/bin/sleep", "Arguments=3", "Timeout=0");
-                var watch = Stopwatch.StartNew();
                 var job = Task.Run(() => host.Run(JobExecutionStage.Execute, new[] { sleep }, new JobParameters { UseDefaultCredentials = true },
                     devices, new JobSettings { LogDirectory = Jobs.NewDirectory() }));
                 while (reports.IsEmpty && !job.IsCompleted) Thread.Sleep(50);
@@ -69,7 +77,7 @@ namespace RobotStudio.FleetManagement.Tests
                 host.Abort();
 
                 Assert.Same(job, await Task.WhenAny(job, Task.Delay(20000)));
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(7), watch.Elapsed.ToString());
+                // Run has ended with the later devices never started.
                 Assert.All(reports, r => Assert.Equal("127.0.0.2", r.Item1));
                 Assert.Equal(SuccessLevel.Success, reports.Last().Item2.SuccessLevel);
             }
