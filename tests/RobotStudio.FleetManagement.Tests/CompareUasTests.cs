@@ -14,22 +14,7 @@ namespace RobotStudio.FleetManagement.Tests
     /// <summary>CompareFolder on backups of a controller folder and UpdateUAS, through JobEngine's default container.</summary>
     public class CompareUasTests
     {
-        const string VcAddress = "LocalVC/vc1";
-        static readonly JobExecutionStage V = JobExecutionStage.Verify, E = JobExecutionStage.Execute;
-        static readonly JobParameters Default = new JobParameters { UseDefaultCredentials = true };
-
         public CompareUasTests() => Write();
-
-        static JobResult Run(JobExecutionStage stage, string address, ActionInfo action, JobParameters p = null, JobSettings s = null)
-        {
-            return Jobs.Run(stage, s ?? new JobSettings(), p ?? Default, new[] { new DeviceInfo { NetworkAddress = address } }, action).Final(address);
-        }
-
-        static void Ok(JobResult r, string text = null)
-        {
-            Assert.True(SuccessLevel.Success == r.SuccessLevel, r.Text);
-            if (text != null) Assert.Equal(text, r.Text);
-        }
 
         static void Change(string dir, Action<XElement> change)
         {
@@ -89,7 +74,7 @@ namespace RobotStudio.FleetManagement.Tests
             Ok(Run(E, VcAddress, Compare(root, "b1", "b2", false)), "2 files differ");
 
             var settings = new JobSettings { ReportTemplatePath = Path.Combine(AppConfiguration.DataDirectory, "DocumentTemplates", "ReportTemplate.xlsx") };
-            Ok(Run(E, VcAddress, Compare(root, "b2", "b3", true), null, settings), "2 files differ");
+            Ok(Run(E, VcAddress, Compare(root, "b2", "b3", true), s: settings), "2 files differ");
             var report = Path.Combine(settings.LogDirectory, "Report_" + Path.GetFileName(settings.LogDirectory) + ".xml");
             var rows = XDocument.Load(report).Descendants("Details").Single(d => (string)d.Attribute("category") == "Differences")
                 .Elements("Data").ToLookup(d => (string)d.Attribute("name"), d => d.Value);

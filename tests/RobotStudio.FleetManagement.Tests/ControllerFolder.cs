@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using RobotStudio.FleetManagement.Core.Communication;
+using Xunit;
 
 namespace RobotStudio.FleetManagement.Tests
 {
@@ -10,6 +12,8 @@ namespace RobotStudio.FleetManagement.Tests
     /// </summary>
     public static class ControllerFolder
     {
+        public const string VcAddress = "LocalVC/vc1";
+        public static readonly JobExecutionStage V = JobExecutionStage.Verify, E = JobExecutionStage.Execute;
         public static string Dir;
         public static string Vc => Path.Combine(Dir, "vc");
         public static string Real => Path.Combine(Dir, "real");
@@ -38,6 +42,20 @@ namespace RobotStudio.FleetManagement.Tests
   ENDPROC
 ENDMODULE
 ";
+
+        /// <summary>Runs one action on one device through JobEngine's default container: the device's last result.</summary>
+        public static JobResult Run(JobExecutionStage stage, string address, ActionInfo action, JobParameters p = null, DeviceInfo device = null, JobSettings s = null)
+        {
+            device = device ?? new DeviceInfo { NetworkAddress = address };
+            p = p ?? new JobParameters { UseDefaultCredentials = true };
+            return Jobs.Run(stage, s ?? new JobSettings(), p, new[] { device }, action).Final(device.NetworkAddress);
+        }
+
+        public static void Ok(JobResult r, string text = null)
+        {
+            Assert.True(SuccessLevel.Success == r.SuccessLevel, r.Text);
+            if (text != null) Assert.Equal(text, r.Text);
+        }
 
         public static void Write(string attributes = "", string option = "616-1 PC Interface")
         {

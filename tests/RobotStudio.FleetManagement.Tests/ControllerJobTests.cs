@@ -13,29 +13,13 @@ namespace RobotStudio.FleetManagement.Tests
     /// <summary>Jobs through JobEngine's default container (real Irc5Connection) on controller folders of the RobApi stand-in.</summary>
     public class ControllerJobTests
     {
-        const string VcAddress = "LocalVC/vc1";
-        static readonly JobExecutionStage V = JobExecutionStage.Verify, E = JobExecutionStage.Execute;
-
         public ControllerJobTests() => Write();
-
-        static JobResult Run(JobExecutionStage stage, string address, ActionInfo action, JobParameters p = null, DeviceInfo device = null)
-        {
-            device = device ?? new DeviceInfo { NetworkAddress = address };
-            p = p ?? new JobParameters { UseDefaultCredentials = true };
-            return Jobs.Run(stage, new JobSettings(), p, new[] { device }, action).Final(device.NetworkAddress);
-        }
 
         // Runs the Verify stage (expecting success) then the Execute stage.
         static JobResult Both(string address, ActionInfo action)
         {
             Ok(Run(V, address, action));
             return Run(E, address, action);
-        }
-
-        static void Ok(JobResult r, string text = null)
-        {
-            Assert.True(SuccessLevel.Success == r.SuccessLevel, r.Text);
-            if (text != null) Assert.Equal(text, r.Text);
         }
 
         static ActionInfo A(string id, params string[] p) => Jobs.Action(id, p);
