@@ -199,10 +199,10 @@ namespace RobotStudio.FleetManagement.Core
                                             connection.Connect(credentials);
 
                                             var serialNumber = connection.GetSerialNumber();
-                                            reportDoc.SetSerialNumber(d.NetworkAddress, serialNumber);
+                                            reportDoc?.SetSerialNumber(d.NetworkAddress, serialNumber);
 
                                             var controllerId = connection.GetControllerId();
-                                            reportDoc.SetControllerId(d.NetworkAddress, controllerId);
+                                            reportDoc?.SetControllerId(d.NetworkAddress, controllerId);
                                         }
                                         catch
                                         {

@@ -226,6 +226,8 @@ namespace RobotStudio.Services.RobApi
         internal RobMastership(HashSet<RobMastershipResource> held) { _held = held; }
 
         public Task Request(RobMastershipResource resource) => Do(() => _held.Add(resource));
+
+        public Task Release(RobMastershipResource resource) => Do(() => _held.Remove(resource));
     }
 
     public class RobMotion

@@ -4,7 +4,11 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
+using ABB.Robotics.RobotStudio;
+using NLog;
 using RobotStudio.FleetManagement.Core.Communication;
+using RobotStudio.FleetManagement.Core.Irc5;
+using RobotStudio.Services.RobApi;
 using Xunit;
 using static RobotStudio.FleetManagement.Tests.ControllerFolder;
 
@@ -159,6 +163,15 @@ namespace RobotStudio.FleetManagement.Tests
             Ok(Both(VcAddress, A("IRC5.Restart")), "");
             var logged = XDocument.Load(Path.Combine(Vc, "controller.xml")).Root.Elements("Message").Last();
             Assert.Equal("4 Warm restart", logged.Attribute("SeqNo").Value + " " + logged.Attribute("Title").Value);
+
+            // Mastership released after the work is no longer held: a restart without it is refused.
+            using (var connection = new Irc5Connection(new DeviceInfo { NetworkAddress = VcAddress }, new LogFactory().GetLogger("Restart")))
+            {
+                connection.Connect(RobCredentials.Default);
+                connection.RequestMastership(RobMastershipResource.Controller);
+                connection.TryReleaseMastership(RobMastershipResource.Controller);
+                Assert.Throws<AggregateException>(() => connection.Restart(RobRestartMode.Warm));
+            }
         }
 
         [Fact]
@@ -166,6 +179,13 @@ namespace RobotStudio.FleetManagement.Tests
         {
             Ok(Both(VcAddress, A("IRC5.SearchRapidText", "TaskName=*", "ModuleName=*", "SearchText=movel")), "2");
             Ok(Run(E, VcAddress, A("IRC5.SearchRapidText", "TaskName=T_*", "ModuleName=", "SearchText=n*:=")), "7");
+
+            // Blank lines count in the reported line number.
+            Put(Vc, "RAPID/T_ROB1/Gap.mod", "MODULE Gap\n\n  ! MoveL after a blank line\nENDMODULE\n");
+            var s = new JobSettings { ReportTemplatePath = Path.Combine(AppConfiguration.DataDirectory, "DocumentTemplates", "ReportTemplate.xlsx") };
+            Ok(Run(E, VcAddress, A("IRC5.SearchRapidText", "TaskName=T_ROB1", "ModuleName=Gap", "SearchText=MoveL"), s: s), "1");
+            var report = XDocument.Load(Path.Combine(s.LogDirectory, "Report_" + Path.GetFileName(s.LogDirectory) + ".xml"));
+            Assert.Equal("3", report.Descendants("Data").Single(d => (string)d.Attribute("name") == "Line").Value);
         }
 
         [Fact]

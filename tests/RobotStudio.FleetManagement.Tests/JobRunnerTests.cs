@@ -77,9 +77,9 @@ namespace RobotStudio.FleetManagement.Tests
                 host.Abort();
 
                 Assert.Same(job, await Task.WhenAny(job, Task.Delay(20000)));
-                // Run has ended with the later devices never started.
+                // Run has ended with the first device's tool cancelled and the later devices never started.
                 Assert.All(reports, r => Assert.Equal("127.0.0.2", r.Item1));
-                Assert.Equal(SuccessLevel.Success, reports.Last().Item2.SuccessLevel);
+                Assert.Equal(SuccessLevel.Canceled, reports.Last().Item2.SuccessLevel);
             }
             finally
             {

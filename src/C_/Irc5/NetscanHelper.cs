@@ -56,7 +56,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
                     var ip = Dns.GetHostAddresses(connectionString)
                                 .Where(x => x.AddressFamily == AddressFamily.InterNetwork)
                                 .FirstOrDefault()
-                                .ToString();
+                                ?.ToString() ?? throw new JobException("Not found");
                     if (logger != null)
                     {
                         logger.Info("IP Address for {0} = {1}", connectionString, ip);

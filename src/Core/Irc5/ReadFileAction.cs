@@ -51,8 +51,8 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
                 var name =Path.GetFileNameWithoutExtension(sourceFileName);
                 var extension =Path.GetExtension(sourceFileName);
                 
-                targetFile = Regex.Replace(targetFile, "\\{filename\\}", name,RegexOptions.IgnoreCase);
-                targetFile = Regex.Replace(targetFile, "\\.\\{extension\\}", extension, RegexOptions.IgnoreCase);
+                targetFile = Regex.Replace(targetFile, "\\{filename\\}", name.Replace("$", "$$"),RegexOptions.IgnoreCase);
+                targetFile = Regex.Replace(targetFile, "\\.\\{extension\\}", extension.Replace("$", "$$"), RegexOptions.IgnoreCase);
 
                 var deviceFileName = Path.Combine(targetDir, targetFile);
 

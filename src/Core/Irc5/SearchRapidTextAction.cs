@@ -46,7 +46,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
 
                 if (text != null)
                 {
-                    var lines = text.Split(new [] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToArray();
+                    var lines = text.Split('\n').Select(s => s.Trim()).ToArray();
 
                     for (var l = 0; l < lines.Length; l++)
                     {

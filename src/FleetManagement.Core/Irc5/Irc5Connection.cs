@@ -54,7 +54,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
         {
             if (_controllerConnection != null)
             {
-                Task.Run(() => { _controllerConnection.DisposeAsync(); }).Wait();
+                Task.Run(() => _controllerConnection.DisposeAsync()).Wait();
                 _logger.Info("Disposed {0}", this._device.SystemName);
             }
         }
@@ -122,7 +122,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
 
         public void TryReleaseMastership(RobMastershipResource mastershipResource)
         {
-            _controllerConnection.Mastership.Request(mastershipResource).Wait();
+            _controllerConnection.Mastership.Release(mastershipResource).Wait();
         }
 
         public void SetSystemClock(DateTime time)
@@ -215,7 +215,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
                         string mechSerialLow = _controllerConnection.RobData.TryGetValue(url).Result;
                         if (mechSerialHigh != null && mechSerialHigh.Trim(new char[] { ' ', '0' }).Length > 0)
                         {
-                            mechSerial = mechSerialHigh.Trim() + "-" + mechSerialLow.Trim();
+                            mechSerial = mechSerialHigh.Trim() + "-" + (mechSerialLow ?? "").Trim();
                         }
                     }
 

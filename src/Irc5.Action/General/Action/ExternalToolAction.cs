@@ -34,7 +34,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
                         int.TryParse(ActionInfo.ActionParameters["Timeout"],out timeout);
 
                        
-                        var p = Process.Start(toolPath, arguments);
+                        using var p = Process.Start(toolPath, arguments);
 
                         if (timeout > 0)
                         {
@@ -55,8 +55,15 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
                         }
                         else
                         {
-                            //Wait for exit
-                            p.WaitForExit();
+                            //Wait for exit or until the job is cancelled
+                            while (!p.WaitForExit(500))
+                            {
+                                if (cancellationToken.IsCancellationRequested)
+                                {
+                                    p.Kill();
+                                    return new JobResult(SuccessLevel.Canceled);
+                                }
+                            }
                         }
 
                         if (p.ExitCode == 0)

@@ -130,7 +130,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
             }
             else
             {
-                compareFolderName = directories[0];
+                compareFolderName = Path.GetFileName(directories[0]);
             }
             if (IsEmptyFileName(compareFolderName))
             {

@@ -30,11 +30,10 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
 
         protected override JobResult OnExecute(IIrc5Connection connection, CancellationToken cancellationToken)
         {
-            connection.RequestMastership(RobMastershipResource.Motion);
-            connection.RequestMastership(RobMastershipResource.Controller);
-
             try
             {
+                connection.RequestMastership(RobMastershipResource.Motion);
+                connection.RequestMastership(RobMastershipResource.Controller);
                 connection.Restart(RobRestartMode.Warm);
             }
             finally

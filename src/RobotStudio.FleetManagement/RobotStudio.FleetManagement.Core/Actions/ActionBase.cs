@@ -25,7 +25,7 @@ namespace RobotStudio.FleetManagement.Core
 
 		public void AddCustomReportData(string tab, string caption, string data, int row = -1, int col = -1)
 		{
-			_report.AddCustomData(DeviceInfo, _reportTabPrefix + tab, caption, data, row, col);
+			_report?.AddCustomData(DeviceInfo, _reportTabPrefix + tab, caption, data, row, col);
 		}
 
 		protected bool IsEmptyFileName(string s)
