@@ -62,9 +62,9 @@ namespace RobotStudio.FleetManagement.Core
 				}
 			}
 			
-            var formATTL = sheet.GetCellFormat(2, "A");
-            var formUT = sheet.GetCellFormat(2, "B");
-            var formSrc = sheet.GetCellFormat(2, "C");
+            var formAddr = sheet.GetCellFormat(2, "A");
+            var formCtrl = sheet.GetCellFormat(2, "B");
+            var formSys = sheet.GetCellFormat(2, "C");
             var formGrp = sheet.GetCellFormat(2, "D");
 			var formSub = sheet.GetCellFormat(2, "E");
 			var formCom = sheet.GetCellFormat(2, "F");
@@ -78,9 +78,9 @@ namespace RobotStudio.FleetManagement.Core
             uint row = 2;
 			foreach (var dev in Devices)
 			{
-				sheet.SetCellValue(row, "A", dev.NetworkAddress ?? "", CellValues.String, formATTL);
-                sheet.SetCellValue(row, "B", dev.ControllerName ?? "", CellValues.String, formUT);
-				sheet.SetCellValue(row, "C", dev.SystemName ?? "", CellValues.String, formSrc);
+				sheet.SetCellValue(row, "A", dev.NetworkAddress ?? "", CellValues.String, formAddr);
+                sheet.SetCellValue(row, "B", dev.ControllerName ?? "", CellValues.String, formCtrl);
+				sheet.SetCellValue(row, "C", dev.SystemName ?? "", CellValues.String, formSys);
 				sheet.SetCellValue(row, "D", dev.Group ?? "", CellValues.String, formGrp);
 				sheet.SetCellValue(row, "E", dev.SubGroup ?? "", CellValues.String, formSub);
 				sheet.SetCellValue(row, "F", dev.Comments ?? "", CellValues.String, formCom);
@@ -88,9 +88,9 @@ namespace RobotStudio.FleetManagement.Core
 			}
 			for (; row <= sheet.MaxRowNum; ++row)
 			{
-				sheet.SetCellValue(row, "A", "", CellValues.String, formATTL);
-                sheet.SetCellValue(row, "B", "", CellValues.String, formUT);
-				sheet.SetCellValue(row, "C", "", CellValues.String, formSrc);
+				sheet.SetCellValue(row, "A", "", CellValues.String, formAddr);
+                sheet.SetCellValue(row, "B", "", CellValues.String, formCtrl);
+				sheet.SetCellValue(row, "C", "", CellValues.String, formSys);
 				sheet.SetCellValue(row, "D", "", CellValues.String, formGrp);
 				sheet.SetCellValue(row, "E", "", CellValues.String, formSub);
 				sheet.SetCellValue(row, "F", "", CellValues.String, formCom);
@@ -124,7 +124,7 @@ namespace RobotStudio.FleetManagement.Core
 				{
                     var netaddr = sheet.GetCellValue(row, "A");
                     var contName = sheet.GetCellValue(row, "B");
-                    var timoSys = sheet.GetCellValue(row, "C");
+                    var sysName = sheet.GetCellValue(row, "C");
                     var group = sheet.GetCellValue(row, "D");
                     var header = sheet.GetCellValue(1, "E");
                     string subgroup, comments;
@@ -140,11 +140,11 @@ namespace RobotStudio.FleetManagement.Core
                         subgroup = sheet.GetCellValue(row, "E");
                         comments = sheet.GetCellValue(row, "F");
                     }
-                    if (!string.IsNullOrEmpty(netaddr) || !string.IsNullOrEmpty(timoSys)
+                    if (!string.IsNullOrEmpty(netaddr) || !string.IsNullOrEmpty(sysName)
                         || !string.IsNullOrEmpty(contName) || !string.IsNullOrEmpty(group)
                         || !string.IsNullOrEmpty(subgroup) || !string.IsNullOrEmpty(comments))
                     {
-                        var dev = new DeviceInfo { NetworkAddress = netaddr, ControllerName = contName??"", SystemName = timoSys??"",
+                        var dev = new DeviceInfo { NetworkAddress = netaddr, ControllerName = contName??"", SystemName = sysName??"",
                             Group = group??"", SubGroup = subgroup??"", Comments = comments??"", Type = "IRC5"};
                         Devices.Add(dev);
                     }

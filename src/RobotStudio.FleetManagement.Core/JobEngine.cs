@@ -124,16 +124,16 @@ namespace RobotStudio.FleetManagement.Core
                     var tasks = new Task[this._settings.MaxParallelism];
                     for (int i = 0; i < this._settings.MaxParallelism; ++i)
                     {
-                        int icap = i;
+                        int taskIndex = i;
                         tasks[i] = Task.Run(() => {
-                            Thread.Sleep(icap * 250);
-                            logger.Info("Starting processing task " + icap);
+                            Thread.Sleep(taskIndex * 250);
+                            logger.Info("Starting processing task " + taskIndex);
 
                             while (true)
                             {
                                 if (cancellationToken.IsCancellationRequested)
                                 {
-                                    logger.Info("Cancelled processing task " + icap);
+                                    logger.Info("Cancelled processing task " + taskIndex);
                                     break;
                                 }
 
@@ -146,7 +146,7 @@ namespace RobotStudio.FleetManagement.Core
                                 DeviceInfo d;
                                 if (!blockingDevices.TryTake(out d))
                                 {
-                                    logger.Info("Ended processing task " + icap);
+                                    logger.Info("Ended processing task " + taskIndex);
                                     break;
                                 }
 

@@ -224,7 +224,7 @@ namespace RobotStudio.FleetManagement.Core
                 ));
             xml.Root.Add(xmlInfo);
 
-            var sizeResult = new XElement("Result");
+            var xmlResult = new XElement("Result");
             var controllerGroups = _customData.ToLookup(d => d.DeviceInfo.NetworkAddress);
 
             for (uint i = 0; i < devices.Length; i++)
@@ -242,19 +242,19 @@ namespace RobotStudio.FleetManagement.Core
                     new XElement("Result", jobResult?.Text ?? "")
                 );
                 var deviceDetails = controllerGroups[device.NetworkAddress];
-                foreach (var categroyGroup in deviceDetails.GroupBy(d => d.Tab))
+                foreach (var categoryGroup in deviceDetails.GroupBy(d => d.Tab))
                 {
-                    var xmlCategory = new XElement("Details", new XAttribute("category", categroyGroup.Key));
-                    foreach (var category in categroyGroup)
+                    var xmlCategory = new XElement("Details", new XAttribute("category", categoryGroup.Key));
+                    foreach (var data in categoryGroup)
                     {
-                        var value = (category.Data == "✔") ? "" : category.Data;
-                        xmlCategory.Add(new XElement("Data", new XAttribute("name", category.Caption), value));
+                        var value = (data.Data == "✔") ? "" : data.Data;
+                        xmlCategory.Add(new XElement("Data", new XAttribute("name", data.Caption), value));
                     }
                     elem.Add(xmlCategory);
                 }
-                sizeResult.Add(elem);
+                xmlResult.Add(elem);
             }
-            xml.Root.Add(sizeResult);
+            xml.Root.Add(xmlResult);
             xml.Save(_xmlFileName);
         }
 

@@ -12,11 +12,11 @@ namespace RobotStudio.FleetManagement.Core
     public class TemplateFilter
     {
         public TemplateFilter(
-            IIrc5Connection infoProvider,
+            IIrc5Connection connection,
             ActionBase action
         )
         {
-            _connection = infoProvider;
+            _connection = connection;
             _action = action;
         }
 

@@ -27,13 +27,13 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
             Two = 2,
         }
 
-        private string _tabNameDifferances = "Differences";
+        private string _tabNameDifferences = "Differences";
         
         private string _columnTypeOfDifference = "Type of difference";
 
         private string _columnFileName = "File name";
 
-        private string _coulumnPath = "Relative path";
+        private string _columnPath = "Relative path";
 
     public CompareFolderAction()
         {
@@ -97,15 +97,15 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
                 return new JobResult(SuccessLevel.Failure, e.Message);
             }
             
-            var numberVaules = CreateReport(folderCompare, connection);
+            var numberOfDifferences = CreateReport(folderCompare, connection);
             var jobResult = new JobResult {SuccessLevel = SuccessLevel.Success};
-            if (numberVaules == 0)
+            if (numberOfDifferences == 0)
             {
                 jobResult.Text = "Same";
             }
             else
             {
-                jobResult.Text = numberVaules + " files differ";
+                jobResult.Text = numberOfDifferences + " files differ";
             }
             return jobResult;
             
@@ -160,18 +160,18 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
             {
                 if (file.DiffStatus == DiffStatus.Added)
                 {
-                    AddCustomReportData(_tabNameDifferances, _columnTypeOfDifference, "File added to path 1", rowNumber, (int)ColumnNr.Zero);
-                    AddCustomReportData(_tabNameDifferances, _columnFileName, file.FileInfo.Name, rowNumber, (int)ColumnNr.One);
+                    AddCustomReportData(_tabNameDifferences, _columnTypeOfDifference, "File added to path 1", rowNumber, (int)ColumnNr.Zero);
+                    AddCustomReportData(_tabNameDifferences, _columnFileName, file.FileInfo.Name, rowNumber, (int)ColumnNr.One);
                     var relativePath = GetRelativePath(folderNameLeft, file.FileInfo.DirectoryName,1);
-                    AddCustomReportData(_tabNameDifferances, _coulumnPath, relativePath, rowNumber, (int)ColumnNr.Two);
+                    AddCustomReportData(_tabNameDifferences, _columnPath, relativePath, rowNumber, (int)ColumnNr.Two);
                     rowNumber++;
                 }
                 else if (file.DiffStatus == DiffStatus.FilesDiffer)
                 {
-                    AddCustomReportData(_tabNameDifferances, _columnTypeOfDifference, "File differ", rowNumber, (int)ColumnNr.Zero);
-                    AddCustomReportData(_tabNameDifferances, _columnFileName, file.FileInfo.Name, rowNumber, (int)ColumnNr.One);
+                    AddCustomReportData(_tabNameDifferences, _columnTypeOfDifference, "File differ", rowNumber, (int)ColumnNr.Zero);
+                    AddCustomReportData(_tabNameDifferences, _columnFileName, file.FileInfo.Name, rowNumber, (int)ColumnNr.One);
                     var relativePath = GetRelativePath(folderNameLeft,file.FileInfo.DirectoryName,1);
-                    AddCustomReportData(_tabNameDifferances, _coulumnPath, relativePath, rowNumber, (int)ColumnNr.Two);
+                    AddCustomReportData(_tabNameDifferences, _columnPath, relativePath, rowNumber, (int)ColumnNr.Two);
                     rowNumber++;
                 }
             }
@@ -180,10 +180,10 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
             {
                 if (file.DiffStatus == DiffStatus.Added)
                 {
-                    AddCustomReportData(_tabNameDifferances, _columnTypeOfDifference, "File added to path 2", rowNumber, (int)ColumnNr.Zero);
-                    AddCustomReportData(_tabNameDifferances, _columnFileName, file.FileInfo.Name, rowNumber, (int)ColumnNr.One);
+                    AddCustomReportData(_tabNameDifferences, _columnTypeOfDifference, "File added to path 2", rowNumber, (int)ColumnNr.Zero);
+                    AddCustomReportData(_tabNameDifferences, _columnFileName, file.FileInfo.Name, rowNumber, (int)ColumnNr.One);
                     var relativePath = GetRelativePath(folderNameRight, file.FileInfo.DirectoryName,2);
-                    AddCustomReportData(_tabNameDifferances, _coulumnPath, relativePath, rowNumber, (int)ColumnNr.Two);
+                    AddCustomReportData(_tabNameDifferences, _columnPath, relativePath, rowNumber, (int)ColumnNr.Two);
                     rowNumber++;
                 }
             }
@@ -191,36 +191,36 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
             return rowNumber;
         }
 
-        private string GetRelativePath(string pathToBackup, string compleatePathToFile, int pathIndex)
+        private string GetRelativePath(string pathToBackup, string completePathToFile, int pathIndex)
         {
             
 
-            if (compleatePathToFile.Length > pathToBackup.Length + 1)
+            if (completePathToFile.Length > pathToBackup.Length + 1)
             {
-                var index = compleatePathToFile.IndexOf(Path.DirectorySeparatorChar, pathToBackup.Length + 1);
+                var index = completePathToFile.IndexOf(Path.DirectorySeparatorChar, pathToBackup.Length + 1);
                 
 
-                if (compleatePathToFile.Length > index + 1)
+                if (completePathToFile.Length > index + 1)
                 {
-                    return compleatePathToFile.Substring(index + 1);
+                    return completePathToFile.Substring(index + 1);
                 }
             }
-            return compleatePathToFile;
+            return completePathToFile;
         }
 
 
         private string GetRootPath(IIrc5Connection connection, int pathIndex)
         {
             var templateFilter = new TemplateFilter(connection, this);
-            var richTextRootPath = ActionInfo.ActionParameters["CompareFolderRootPath" + pathIndex];
-            return templateFilter.ReplaceStrings(richTextRootPath);
+            var templateRootPath = ActionInfo.ActionParameters["CompareFolderRootPath" + pathIndex];
+            return templateFilter.ReplaceStrings(templateRootPath);
         }
 
         private string GetBackupName(IIrc5Connection connection,int pathIndex)
         {
             var templateFilter = new TemplateFilter(connection, this);
-            var richTextBackupName = ActionInfo.ActionParameters["CompareFolderName" + pathIndex];
-            return templateFilter.ReplaceStrings(richTextBackupName);
+            var templateBackupName = ActionInfo.ActionParameters["CompareFolderName" + pathIndex];
+            return templateFilter.ReplaceStrings(templateBackupName);
         }
     }
 }

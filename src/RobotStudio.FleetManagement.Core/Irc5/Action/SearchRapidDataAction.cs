@@ -63,7 +63,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
                         dataTypeFilter = dataTypeFilter.Substring(0, i);
                     }
 
-                    var searchTypProperties = new RobSymbolSearchProperties
+                    var searchTypeProperties = new RobSymbolSearchProperties
                     {
                         SymbolTypes = RobSymbolType.DataType,
                         BlockUrl = taskUrl,
@@ -71,11 +71,11 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
                         Recursive = true
                     };
 
-                    var userTypes = connection.SearchSymbols(searchTypProperties);
+                    var userTypes = connection.SearchSymbols(searchTypeProperties);
                     
                     //Search for system types
-                    searchTypProperties.BlockUrl += "/#SYS";
-                    var systemTypes = connection.SearchSymbols(searchTypProperties);
+                    searchTypeProperties.BlockUrl += "/#SYS";
+                    var systemTypes = connection.SearchSymbols(searchTypeProperties);
 
                     dataTypes.AddRange(userTypes.Concat(systemTypes).Select(s => s.Url.StartsWith("/"+taskUrl) ? s.Url : s.Name).Distinct());
                     Logger.Info("Datatypes=" + string.Join(";", dataTypes));

@@ -25,7 +25,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
             // based on what WinRGMLib supports as wildcard pattern
             var isNoWildCard = !(searchText.Contains("*") || searchText.Contains("?")); 
             searchText = RapidHelper.WildcardToRegex(searchText, false);
-            var numbers = 0;
+            var numMatches = 0;
            
             foreach (var rapidFile in RapidHelper.GetRapidModules(connection, taskName, moduleName))
             {
@@ -58,18 +58,18 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
 
                         if (Regex.IsMatch(line, searchText, RegexOptions.IgnoreCase))
                         {
-                            AddCustomReportData("Search", "Task", info[1], numbers, 0);
-                            AddCustomReportData("Search", "Module", info[2], numbers, 1);
-                            AddCustomReportData("Search", "Line", (l + 1).ToString(), numbers, 2);
-                            AddCustomReportData("Search", "Text", lines[l], numbers, 3);
+                            AddCustomReportData("Search", "Task", info[1], numMatches, 0);
+                            AddCustomReportData("Search", "Module", info[2], numMatches, 1);
+                            AddCustomReportData("Search", "Line", (l + 1).ToString(), numMatches, 2);
+                            AddCustomReportData("Search", "Text", lines[l], numMatches, 3);
        
-                            numbers++;
+                            numMatches++;
                         }
                     }
                 }
             }
 
-            return new JobResult(SuccessLevel.Success, numbers.ToString());
+            return new JobResult(SuccessLevel.Success, numMatches.ToString());
         }
     }
 }

@@ -18,13 +18,13 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
             var pcClock = DateTime.Now;
             var systemClock = connection.GetSystemClock();
             var diff = systemClock - pcClock;
-            var diffColor = diff.TotalSeconds >= 1 ? "+" : diff.TotalSeconds <= -1 ? "-" : "";
+            var sign = diff.TotalSeconds >= 1 ? "+" : diff.TotalSeconds <= -1 ? "-" : "";
 
             AddCustomReportData("Verify Time", "PC Clock", pcClock.ToString(), -1, -1);
             AddCustomReportData("Verify Time", "System Clock", systemClock.ToString(), -1, -1);
-            AddCustomReportData("Verify Time", "Deviation", $"{diffColor}{diff:dd\\.hh\\:mm\\:ss}", -1, -1);
+            AddCustomReportData("Verify Time", "Deviation", $"{sign}{diff:dd\\.hh\\:mm\\:ss}", -1, -1);
 
-            var text = $"{systemClock} (deviation {diffColor}{diff:dd\\.hh\\:mm\\:ss})";
+            var text = $"{systemClock} (deviation {sign}{diff:dd\\.hh\\:mm\\:ss})";
 
             return new JobResult(SuccessLevel.Success, text);
         }
