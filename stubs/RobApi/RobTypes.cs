@@ -19,8 +19,6 @@ namespace RobotStudio.Services.RobApi
 
     public class RobApiException : Exception
     {
-        public const uint E_ROB_IN_SYSTEM_FAILURE = (uint)RobHResult.E_ROB_IN_SYSTEM_FAILURE;
-
         public RobApiException(RobHResult hresult, string message = null)
             : base(message ?? hresult.ToString())
         {

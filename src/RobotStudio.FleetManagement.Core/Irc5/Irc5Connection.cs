@@ -46,7 +46,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
             if (device.NetworkAddress.StartsWith("http:"))
             {
                 var uri = new Uri(device.NetworkAddress);
-                RobPlatformDesktopInit.RegisterRouterProvider(uri.GetLeftPart(UriPartial.Authority).ToString());
+                RobPlatformDesktopInit.RegisterRouterProvider(uri.GetLeftPart(UriPartial.Authority));
             }
         }
 
@@ -157,8 +157,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
 
         public string GetSystemInfoXML()
         {
-            var va = _controllerConnection.GetControllerInfoXml(RobControllerInfoType.InfoT2).Result;
-            return va;
+            return _controllerConnection.GetControllerInfoXml(RobControllerInfoType.InfoT2).Result;
         }
 
         public string GetSystemName()
@@ -202,7 +201,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
                     robCounter++;
 
                     url = "CONFIG/MOC/ROBOT/" + robIndex + "/use_robot_type";
-                    string roboType = _controllerConnection.RobData.TryGetValue(url).Result;
+                    string robotType = _controllerConnection.RobData.TryGetValue(url).Result;
 
                     string mechSerial = null;
                     url = "CONFIG/MOC/ROBOT/" + robIndex + "/use_robot_serial_number";
@@ -222,9 +221,9 @@ namespace RobotStudio.FleetManagement.Core.Irc5
                     url = "DEVICES/PROPERTY_PRODTIME_SERVICE_INT_R_" + robCounter;
                     string sisActive = _controllerConnection.RobData.TryGetValue(url).Result;
 
-                    url = "CONFIG/MOC/ROBOT_TYPE/" + roboType + "/no_of_joints";
-                    string sno = _controllerConnection.RobData.TryGetValue(url).Result;
-                    int noAxis = string.IsNullOrEmpty(sno) ? 0 : int.Parse(sno);
+                    url = "CONFIG/MOC/ROBOT_TYPE/" + robotType + "/no_of_joints";
+                    string noOfJoints = _controllerConnection.RobData.TryGetValue(url).Result;
+                    int noAxis = string.IsNullOrEmpty(noOfJoints) ? 0 : int.Parse(noOfJoints);
 
                     var axes = new XElement("Axes");
 
@@ -345,8 +344,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
             var cfg = _controllerConnection.Configuration;
             string highPart = cfg.TryGetAttributeValue("MOC", "ROBOT_SERIAL_NUMBER", rob1Instance.Name, "robot_serial_number_high_part").Result;
             string lowPart = cfg.TryGetAttributeValue("MOC", "ROBOT_SERIAL_NUMBER", rob1Instance.Name, "robot_serial_number_low_part").Result;
-            string fullSerialNumber = (highPart ?? "").Trim() + "-" + (lowPart ?? "").Trim();
-            return fullSerialNumber;
+            return (highPart ?? "").Trim() + "-" + (lowPart ?? "").Trim();
         }
 
         public string GetControllerId()
@@ -366,14 +364,14 @@ namespace RobotStudio.FleetManagement.Core.Irc5
             _controllerConnection.WriteLogHeader(fileName, domainTexts)
                 .PumpingWait();
 
-            IEnumerable<VmEventLogMessage> mDomains = domains
+            IEnumerable<VmEventLogMessage> messages = domains
                 .SelectMany(d => _controllerConnection.EventLog.GetMessages(d).PumpingResult())
                 .Where(m => types.Contains((int)m.Type))
                 .OrderBy(m => m.SeqNo)
                 .Select(m => new VmEventLogMessage(m, texts.GetMessageTitle(m), texts.GetDomainName(m.Domain)));
 
             _controllerConnection
-                .WriteMessages(fileName, mDomains)
+                .WriteMessages(fileName, messages)
                 .PumpingWait();
         }
 
@@ -414,8 +412,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
             {
                 throw new ArgumentException();
             }
-            string targetDir = path.Substring(0, k);
-            return targetDir;
+            return path.Substring(0, k);
         }
 
         public void ReadFileItem(string sourceFilePath, string targetFilePath)
@@ -453,14 +450,13 @@ namespace RobotStudio.FleetManagement.Core.Irc5
             RobElogTexts texts = _controllerConnection.GetRetained().LocalizedTexts.ElogTexts.Result;
             string domainName = texts.GetDomainName(domain);
 
-            var result = messages.Where(m => m.TimeStamp >= fromDate)
+            return messages.Where(m => m.TimeStamp >= fromDate)
                 .Where(m => (int)m.Type >= level)
                 .Where(m => m.Domain * 10000 + m.Number >= fromNum)
                 .Where(m => m.Domain * 10000 + m.Number <= toNum)
                 .OrderByDescending(m => m.SeqNo)
                 .Select(m => new VmEventLogMessage(m, texts.GetMessageTitle(m), domainName))
                 .ToArray();
-            return result;
         }
 
         public RobPos SearchRapidText(string moduleUrl, string text)
@@ -472,7 +468,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
             catch (AggregateException e)
             {
                 // Fault code for "Text not found in module"
-                if (e.InnerException is RobApiException apiEx && (int)apiEx.RobHResult == -1073442811)
+                if (e.InnerException is RobApiException apiEx && apiEx.RobHResult == RobHResult.E_ROB_TEXT_NOT_FOUND)
                 {
                     return new RobPos(-1, -1);
                 }
@@ -489,7 +485,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5
             catch (AggregateException e)
             {
                 // Fault code for "Text not found in module"
-                if (e.InnerException is RobApiException apiEx && (int)apiEx.RobHResult == -1073442811)
+                if (e.InnerException is RobApiException apiEx && apiEx.RobHResult == RobHResult.E_ROB_TEXT_NOT_FOUND)
                 {
                     return null;
                 }

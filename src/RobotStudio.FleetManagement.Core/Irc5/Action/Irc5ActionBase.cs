@@ -56,7 +56,7 @@ namespace RobotStudio.FleetManagement.Core.Irc5.Action
 
 				if (connection.IsInSystemFailure())
 				{
-					return new JobResult(SuccessLevel.Failure, ((RobHResult) RobApiException.E_ROB_IN_SYSTEM_FAILURE).ToString());
+					return new JobResult(SuccessLevel.Failure, RobHResult.E_ROB_IN_SYSTEM_FAILURE.ToString());
 				}
 
 				if (!connection.VerifyIdentity(DeviceInfo))
